@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace ECGManager
 {
@@ -26,6 +27,14 @@ namespace ECGManager
         /// received, because the field's default value is zero.
         /// </summary>
         private ConnectionType ConnType;
+        /// <summary>
+        /// Whether the encounter connection is on a call, as last reported.
+        /// </summary>
+        private bool IsOnCall;
+        /// <summary>
+        /// Whether each endpoint runs, as last reported.
+        /// </summary>
+        private Dictionary<CapSureRemoteMessage.ApplicationEndpoint, bool> RunningEndpoints = new Dictionary<CapSureRemoteMessage.ApplicationEndpoint, bool>();
 
 
         public ClientConnection(string subKey, string ipAddr, int port)
@@ -161,6 +170,15 @@ namespace ECGManager
                             }
                             break;
 
+                        case CapSureRemoteMessage.CapSureRemoteCmd.StartStopEndpointResp:
+                            {
+                                CapSureRemoteMessage.StartStopEndpointResp resp = new CapSureRemoteMessage.StartStopEndpointResp();
+                                resp.InitfromXml(msg, xmlHeader);
+
+                                ProcessStartStopEndpointResp(resp);
+                            }
+                            break;
+
 
                         case CapSureRemoteMessage.CapSureRemoteCmd.PingEndpointReq:
 
@@ -278,24 +296,30 @@ namespace ECGManager
 
         private void ProcessIseNcounterConnectionOnCallUpdate(bool isOnCall)
         {
-
+            IsOnCall = isOnCall;
         }
 
 
 
         public void SendIseNcounterConnectionOnCallReq()
         {
+            CapSureRemoteMessage.IseNcounterConnectionOnCallReq req = new CapSureRemoteMessage.IseNcounterConnectionOnCallReq();
+            req.Init(CapSureRemoteMessage.ApplicationEndpoint.ECG, CapSureRemoteMessage.ApplicationEndpoint.ECG,
+                CapSureRemoteMessage.CapSureRemoteCmdResult.OPERATION_SUCCESS);
 
+            byte[] msg = req.GetXml();
+            SendToRemote(msg);
         }
 
         private void ProcessIsEndpointRunningResp(CapSureRemoteMessage.IsEndpointRunningResp resp)
         {
-
+            RunningEndpoints[resp._appEndpoint] = resp._isRunning;
         }
 
         private void ProcessStartStopEndpointResp(CapSureRemoteMessage.StartStopEndpointResp resp)
         {
-      
+            if (resp._status == CapSureRemoteMessage.CapSureRemoteCmdResult.OPERATION_SUCCESS)
+                RunningEndpoints[resp._appEndpoint] = resp._action == CapSureRemoteMessage.EndpointStartStopAction.Start;
         }
 
 
@@ -333,6 +357,11 @@ namespace ECGManager
         public void SendEnterpriseConnectionReq()
         {
             CapSureRemoteMessage.EnterpriseConnectionReq req = new CapSureRemoteMessage.EnterpriseConnectionReq();
+            req.Init(CapSureRemoteMessage.ApplicationEndpoint.ECG, CapSureRemoteMessage.ApplicationEndpoint.ECG,
+                CapSureRemoteMessage.CapSureRemoteCmdResult.OPERATION_SUCCESS);
+
+            byte[] msg = req.GetXml();
+            SendToRemote(msg);
         }
 
 
