@@ -34,7 +34,7 @@ namespace ECGManager
         /// <summary>
         /// Whether each endpoint runs, as last reported.
         /// </summary>
-        private Dictionary<CapSureRemoteMessage.ApplicationEndpoint, bool> RunningEndpoints = new Dictionary<CapSureRemoteMessage.ApplicationEndpoint, bool>();
+        private readonly Dictionary<CapSureRemoteMessage.ApplicationEndpoint, bool> RunningEndpoints = new Dictionary<CapSureRemoteMessage.ApplicationEndpoint, bool>();
 
 
         public ClientConnection(string subKey, string ipAddr, int port)
