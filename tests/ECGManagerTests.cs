@@ -163,11 +163,11 @@ namespace ECGManager.Tests
             Assert.True((bool)Receive("IsEncounterOnCallResp", "<_isOnCall>true</_isOnCall>", "IsOnCall"));
             Assert.False((bool)Receive("EncounterConnectionCallStatusNotif", "<_isOnCall>false</_isOnCall>", "IsOnCall"));
 
-            string Running(string body) => string.Join(",", ((IEnumerable)Receive("StartStopEndpointResp", body, "RunningEndpoints")).Cast<object>());
-            Assert.Equal("[ENC, True]", string.Join(",", ((IEnumerable)Receive("IsEndpointRunningResp", "<_appEndpoint>ENC</_appEndpoint><_isRunning>true</_isRunning>", "RunningEndpoints")).Cast<object>()));
-            Assert.Equal("[ENC, True],[MDW, True]", Running("<_status>OPERATION_SUCCESS</_status><_appEndpoint>MDW</_appEndpoint><_action>Start</_action>"));
-            Assert.Equal("[ENC, False],[MDW, True]", Running("<_status>OPERATION_SUCCESS</_status><_appEndpoint>ENC</_appEndpoint><_action>Stop</_action>"));
-            Assert.Equal("[ENC, False],[MDW, True]", Running("<_status>OPERATION_FAILURE</_status><_appEndpoint>MDW</_appEndpoint><_action>Stop</_action>"));
+            string Running(string command, string body) => string.Join(",", ((IEnumerable)Receive(command, body, "RunningEndpoints")).Cast<object>());
+            Assert.Equal("[ENC, True]", Running("IsEndpointRunningResp", "<_appEndpoint>ENC</_appEndpoint><_isRunning>true</_isRunning>"));
+            Assert.Equal("[ENC, True],[MDW, True]", Running("StartStopEndpointResp", "<_status>OPERATION_SUCCESS</_status><_appEndpoint>MDW</_appEndpoint><_action>Start</_action>"));
+            Assert.Equal("[ENC, False],[MDW, True]", Running("StartStopEndpointResp", "<_status>OPERATION_SUCCESS</_status><_appEndpoint>ENC</_appEndpoint><_action>Stop</_action>"));
+            Assert.Equal("[ENC, False],[MDW, True]", Running("StartStopEndpointResp", "<_status>OPERATION_FAILURE</_status><_appEndpoint>MDW</_appEndpoint><_action>Stop</_action>"));
         }
     }
 }
