@@ -73,8 +73,9 @@ namespace CapSureRemoteMessage
         {
             SourceEndpoint = source;
             DestinationEndpoint = destination;
+            FieldInfo[] members = Members;
             for (int i = 0; i < values.Length; i++)
-                Members[i].SetValue(this, values[i]);
+                members[i].SetValue(this, values[i]);
         }
 
         public void InitfromXml(byte[] msg, MessageHeaderData header)
