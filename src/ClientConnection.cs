@@ -139,24 +139,24 @@ namespace ECGManager
 
                         case CapSureRemoteMessage.CapSureRemoteCmd.IsEncounterOnCallResp:
                             {
-                                CapSureRemoteMessage.IseNcounterConnectionOnCallResp response = new CapSureRemoteMessage.IseNcounterConnectionOnCallResp();
+                                CapSureRemoteMessage.IsEncounterConnectionOnCallResp response = new CapSureRemoteMessage.IsEncounterConnectionOnCallResp();
                                 response.InitfromXml(msg, xmlHeader);
 
                                 // This and EncounterConnectionCallStatusNotif feed the same
                                 // handler, so a reply and an unsolicited notification are treated
                                 // alike.
-                                ProcessIseNcounterConnectionOnCallUpdate(response._isOnCall);
+                                ProcessIsEncounterConnectionOnCallUpdate(response._isOnCall);
                             }
                             break;
 
 
                         case CapSureRemoteMessage.CapSureRemoteCmd.EncounterConnectionCallStatusNotif:
                             {
-                                CapSureRemoteMessage.eNCounterConnectionCallStatusNotif eNCounterConnectionCallStatusNotif =
-                                    new CapSureRemoteMessage.eNCounterConnectionCallStatusNotif();
-                                eNCounterConnectionCallStatusNotif.InitfromXml(msg, xmlHeader);
+                                CapSureRemoteMessage.EncounterConnectionCallStatusNotif encounterConnectionCallStatusNotif =
+                                    new CapSureRemoteMessage.EncounterConnectionCallStatusNotif();
+                                encounterConnectionCallStatusNotif.InitfromXml(msg, xmlHeader);
 
-                                ProcessIseNcounterConnectionOnCallUpdate(eNCounterConnectionCallStatusNotif._isOnCall);
+                                ProcessIsEncounterConnectionOnCallUpdate(encounterConnectionCallStatusNotif._isOnCall);
                             }
                             break;
 
@@ -294,16 +294,16 @@ namespace ECGManager
 
 
 
-        private void ProcessIseNcounterConnectionOnCallUpdate(bool isOnCall)
+        private void ProcessIsEncounterConnectionOnCallUpdate(bool isOnCall)
         {
             IsOnCall = isOnCall;
         }
 
 
 
-        public void SendIseNcounterConnectionOnCallReq()
+        public void SendIsEncounterConnectionOnCallReq()
         {
-            CapSureRemoteMessage.IseNcounterConnectionOnCallReq req = new CapSureRemoteMessage.IseNcounterConnectionOnCallReq();
+            CapSureRemoteMessage.IsEncounterConnectionOnCallReq req = new CapSureRemoteMessage.IsEncounterConnectionOnCallReq();
             req.Init(CapSureRemoteMessage.ApplicationEndpoint.ECG, CapSureRemoteMessage.ApplicationEndpoint.ECG,
                 CapSureRemoteMessage.CapSureRemoteCmdResult.OPERATION_SUCCESS);
 

@@ -128,20 +128,19 @@ namespace CapSureRemoteMessage
         public ApplicationEndpoint _appEndpoint;
     }
 
-    public class IseNcounterConnectionOnCallReq : StatusMsg
+    public class IsEncounterConnectionOnCallReq : StatusMsg
     {
         protected override CapSureRemoteCmd CommandId => CapSureRemoteCmd.IsEncounterOnCallReq;
     }
 
-    public class IseNcounterConnectionOnCallResp : CapSureRemoteMsg
+    public class IsEncounterConnectionOnCallResp : CapSureRemoteMsg
     {
         protected override CapSureRemoteCmd CommandId => CapSureRemoteCmd.IsEncounterOnCallResp;
         public bool _isOnCall;
     }
 
-    public class eNCounterConnectionCallStatusNotif : CapSureRemoteMsg
+    public class EncounterConnectionCallStatusNotif : CapSureRemoteMsg
     {
-        protected override CapSureRemoteCmd CommandId => CapSureRemoteCmd.EncounterConnectionCallStatusNotif;
         public bool _isOnCall;
     }
 

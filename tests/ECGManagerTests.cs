@@ -131,7 +131,7 @@ namespace ECGManager.Tests
             string[] wrong = { "SendNothing", "SendPingEndpointReq XYZ", "SendPingEndpointReq", "SendStartStopEndpointReq ENC Pause" };
             string[] sends =
             {
-                "SendECGStatusResp OPERATION_FAILURE", "SendECGStatusNotify OPERATION_FAILURE", "SendIseNcounterConnectionOnCallReq",
+                "SendECGStatusResp OPERATION_FAILURE", "SendECGStatusNotify OPERATION_FAILURE", "SendIsEncounterConnectionOnCallReq",
                 "SendIsEndpointRunningReq MDW", "SendStartStopEndpointReq ENC Start", "SendEnterpriseConnectionReq",
                 "SendPingEndpointReq GM", "SendIsMercuryAudioReceiveReadyReq", "SendIsEncounterConnectCloudBasedReq", "SendMercuryDisconnectMsg"
             };
