@@ -63,12 +63,12 @@ namespace ECGManager
                     switch (xmlHeader.CommandId)
                     {                    
                         case CapSureRemoteMessage.CapSureRemoteCmd.IsEncounterRunningReq:
-                        case CapSureRemoteMessage.CapSureRemoteCmd.CloselEncounterConnectionReq:
+                        case CapSureRemoteMessage.CapSureRemoteCmd.CloseEncounterConnectionReq:
                         case CapSureRemoteMessage.CapSureRemoteCmd.LoadEncounterConnectionReq:
                         case CapSureRemoteMessage.CapSureRemoteCmd.SetAnswerCallModeReq:
                         case CapSureRemoteMessage.CapSureRemoteCmd.EIMemoUpdateNotif:
                         case CapSureRemoteMessage.CapSureRemoteCmd.CCMDPostProcResp:
-                        // Ingore these messages.
+                        // Ignore these messages.
                         default:
                             break;
 

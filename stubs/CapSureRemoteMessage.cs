@@ -13,7 +13,7 @@ namespace CapSureRemoteMessage
 {
     public enum CapSureRemoteCmd
     {
-        IsEncounterRunningReq, CloselEncounterConnectionReq, LoadEncounterConnectionReq, SetAnswerCallModeReq,
+        IsEncounterRunningReq, CloseEncounterConnectionReq, LoadEncounterConnectionReq, SetAnswerCallModeReq,
         EIMemoUpdateNotif, CCMDPostProcResp, CreatePatientReq, CreatePatientResp, GetWorkFlowStatusReq,
         ECGStatusResp, ECGStatusNotif, EPShutdownReq, EPShutdownResp, EPShutdownNotif, IsEncounterOnCallReq,
         IsEncounterOnCallResp, EncounterConnectionCallStatusNotif, IsEndpointRunningReq, IsEndpointRunningResp,
