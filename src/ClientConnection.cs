@@ -15,7 +15,7 @@ namespace ECGManager
         /// <summary>
         /// 8192 + 22 = 8214 bytes.
         /// </summary>
-        const int RCV_UDP_PACKET_SIZE = 8192 + 22;
+        const int RCV_UDP_PACKET_SIZE = CapSureRemoteMessage.BinaryMsg.MaxPayloadSize + CapSureRemoteMessage.BinaryMsg.HeaderSize;
 
         private enum ConnectionType
         {
